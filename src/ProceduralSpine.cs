@@ -498,6 +498,8 @@ public class ProceduralSpine : MonoBehaviour
 
             bone0.transform.position = bone0_pose;
             bone0.transform.localScale = bone0_scale;
+            // The bones' proportional editing must not take this move for a user's edit.
+            foreach (ProportionalEditing pe in transform.parent.gameObject.GetComponentsInChildren<ProportionalEditing>()) pe.oldPos = pe.transform.position;
         }
 
         skinnedOnce = true;
@@ -546,6 +548,8 @@ public class ProceduralSpine : MonoBehaviour
 
         bone0.transform.position = Vector3.zero;
         bone0.transform.localScale = Vector3.one;
+        // The bones' proportional editing must not take this move for a user's edit.
+        foreach (ProportionalEditing pe in transform.parent.gameObject.GetComponentsInChildren<ProportionalEditing>()) pe.oldPos = pe.transform.position;
 
         renderer.bones = null_bones;
         mesh.bindposes = null_bindPose;

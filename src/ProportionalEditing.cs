@@ -33,6 +33,7 @@ public class ProportionalEditing : MonoBehaviour
 
             float f = falloff.Evaluate(normalized);
             bone.transform.position = bone.transform.position + (displacement * f);
+            bone.GetComponent<ProportionalEditing>().oldPos = bone.transform.position;
             print("Displacement" + displacement.ToString() + " e follow " + f.ToString());        }
     }
 
