@@ -65,9 +65,10 @@ public class Scene
     // A mesh's vertices where the user sees them.
     public Vector3[] World(Mesh mesh) => mesh.vertices.Select(spine.transform.TransformPoint).ToArray();
 
+    // Two frames: the collider is baked before the bones' proportional editing runs in a frame.
     public void Step(string step)
     {
-        PlayerLoop.RunFrames(1);
+        PlayerLoop.RunFrames(2);
         Vector3[] collider = World(colliderMesh);
         Console.WriteLine(step + ":");
         Console.WriteLine("  bones: " + string.Join(", ", Bones()));
