@@ -191,10 +191,11 @@ namespace UnityEngine
             Vector3[] vertices = (Vector3[])sharedMesh.vertices.Clone();
             if (bones.Length > 0 && sharedMesh.boneWeights.Length > 0)
             {
+                Matrix4x4 worldToLocal = transform.worldToLocalMatrix;
                 Matrix4x4[] skinning = new Matrix4x4[bones.Length];
                 for (int index = 0; index < bones.Length; index++)
                 {
-                    skinning[index] = transform.worldToLocalMatrix * bones[index].localToWorldMatrix * sharedMesh.bindposes[index];
+                    skinning[index] = worldToLocal * bones[index].localToWorldMatrix * sharedMesh.bindposes[index];
                 }
                 int w = 0;
                 for (int v = 0; v < vertices.Length; v++)
