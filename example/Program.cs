@@ -58,9 +58,8 @@ public class Scene
 
     public GameObject Bone(string name) => root.GetComponentsInChildren<ProportionalEditing>().Select(pe => pe.gameObject).First(bone => bone.name == name);
 
-    // The bones along x, each with its position.
-    public string[] Bones() => root.GetComponentsInChildren<ProportionalEditing>()
-        .OrderBy(pe => pe.transform.position.x).Select(pe => pe.gameObject.name + " " + pe.transform.position).ToArray();
+    // The bones, each with its ProportionalEditing, along x.
+    public ProportionalEditing[] BonesAlongX() => root.GetComponentsInChildren<ProportionalEditing>().OrderBy(pe => pe.transform.position.x).ToArray();
 
     // A mesh's vertices where the user sees them.
     public Vector3[] World(Mesh mesh) => mesh.vertices.Select(spine.transform.TransformPoint).ToArray();
@@ -71,7 +70,7 @@ public class Scene
         PlayerLoop.RunFrames(2);
         Vector3[] collider = World(colliderMesh);
         Console.WriteLine(step + ":");
-        Console.WriteLine("  bones: " + string.Join(", ", Bones()));
+        Console.WriteLine("  bones: " + string.Join(", ", BonesAlongX().Select(pe => pe.gameObject.name + " " + pe.transform.position)));
         Console.WriteLine("  mesh: " + mesh.vertices.Length + " vertices, " + mesh.triangles.Length / 3 + " triangles");
         Console.WriteLine("  collider: x from {0:F2} to {1:F2}, y from {2:F2} to {3:F2}",
             collider.Min(v => v.x), collider.Max(v => v.x), collider.Min(v => v.y), collider.Max(v => v.y));

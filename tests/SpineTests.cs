@@ -12,7 +12,7 @@ public class SpineTests
     // The bones along x from bone{first} on, each named by its x, lying at that x and at these heights.
     void AssertBones(int first, params float[] heights)
     {
-        ProportionalEditing[] bones = scene.root.GetComponentsInChildren<ProportionalEditing>().OrderBy(pe => pe.transform.position.x).ToArray();
+        ProportionalEditing[] bones = scene.BonesAlongX();
         Assert.Equal(heights.Length, bones.Length);
         for (int index = 0; index < bones.Length; index++)
         {
