@@ -47,6 +47,9 @@ public class ProceduralSpine : MonoBehaviour
     Vector3 bone0_pose;
     Vector3 bones_pose_central;
 
+    // The collider's mesh, baked anew each frame.
+    Mesh bakedMesh;
+
     bool skinnedOnce = false;
 
 
@@ -120,7 +123,7 @@ public class ProceduralSpine : MonoBehaviour
         oldHandleFrontPos = handleFront.transform.position;
         oldHandleBackPos = handleBack.transform.position;
 
-        Mesh bakedMesh = new Mesh();
+        if (!bakedMesh) bakedMesh = new Mesh();
         GetComponent<SkinnedMeshRenderer>().BakeMesh(bakedMesh);
         // The collider mesh won't recalculate unless we null it first.
         GetComponent<MeshCollider>().sharedMesh = null;
@@ -135,8 +138,8 @@ public class ProceduralSpine : MonoBehaviour
         centralLoops = 0;
 
         transform.position = Vector3.zero;
-        handleFront.position = Vector3.right;
-        handleBack.position = Vector3.left;
+        if (handleFront) handleFront.position = Vector3.right;
+        if (handleBack) handleBack.position = Vector3.left;
     }
 
     void UseHandles()
@@ -195,9 +198,9 @@ public class ProceduralSpine : MonoBehaviour
             GameObject last_bone = bones.Last();
             int last_bone_pos = bones.Count;
             bones.RemoveAt(last_bone_pos - 1);
-            rest_positions.RemoveAt(last_bone_pos - 1);
-            pose_positions.RemoveAt(last_bone_pos - 1);
-            scales.RemoveAt(last_bone_pos - 1);
+            if (last_bone_pos <= rest_positions.Count) rest_positions.RemoveAt(last_bone_pos - 1);
+            if (last_bone_pos <= pose_positions.Count) pose_positions.RemoveAt(last_bone_pos - 1);
+            if (last_bone_pos <= scales.Count) scales.RemoveAt(last_bone_pos - 1);
             Destroy(last_bone);
         }
     }
@@ -534,13 +537,13 @@ public class ProceduralSpine : MonoBehaviour
         bone0_pose = bone0.transform.position;
         bone0_scale = bone0.transform.localScale;
 
-        for (int index = 0; index < bonesFront.Count; index++)
+        for (int index = 0; index < bones_rest_front.Count; index++)
         {
             bonesFront[index].transform.position = bones_rest_front[index];
             bonesFront[index].transform.localScale = Vector3.one;
         }
 
-        for (int index = 0; index < bonesBack.Count; index++)
+        for (int index = 0; index < bones_rest_back.Count; index++)
         {
             bonesBack[index].transform.position = bones_rest_back[index];
             bonesBack[index].transform.localScale = Vector3.one;

@@ -178,11 +178,14 @@ public class SpineTests
     public void ColliderFollowsAPosedBone()
     {
         PlayerLoop.RunFrames(1);
-        Assert.Equal(scene.mesh.vertices, scene.colliderMesh.vertices);
+        Mesh collider = scene.colliderMesh;
+        Assert.Equal(scene.mesh.vertices, collider.vertices);
         PoseBone();
         PlayerLoop.RunFrames(2);
+        // One baked mesh serves every frame.
+        Assert.Same(collider, scene.colliderMesh);
         // The front tip is bone+1's, bone0's and bone+2's in equal parts.
-        Vector3 tip = scene.World(scene.colliderMesh).Last();
+        Vector3 tip = scene.World(collider).Last();
         Assert.Equal(new Vector3(1, (1 + 2f / 3 + 2f / 3) / 3, 0), tip);
     }
 
