@@ -317,7 +317,7 @@ public class ProceduralSpine : MonoBehaviour
             }
         }
 
-        MeshFilter filter = gameObject.GetComponent(typeof(MeshFilter)) as MeshFilter;
+        MeshFilter filter = GetComponent<MeshFilter>();
         Mesh mesh = filter.sharedMesh;
 
         if (!mesh)
@@ -400,7 +400,7 @@ public class ProceduralSpine : MonoBehaviour
             bones_rest_back.Add(bonesBack[index].transform.position);
         }
 
-        MeshFilter filter = gameObject.GetComponent(typeof(MeshFilter)) as MeshFilter;
+        MeshFilter filter = GetComponent<MeshFilter>();
         Mesh mesh = filter.sharedMesh;
 
         int vertexCount = mesh.vertices.Length;
@@ -513,7 +513,7 @@ public class ProceduralSpine : MonoBehaviour
     {
         SkinnedMeshRenderer renderer = GetComponent<SkinnedMeshRenderer>();
 
-        MeshFilter filter = gameObject.GetComponent(typeof(MeshFilter)) as MeshFilter;
+        MeshFilter filter = GetComponent<MeshFilter>();
         Mesh mesh = filter.sharedMesh;
 
         bones_pose_front.Clear();
