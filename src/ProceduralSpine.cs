@@ -231,8 +231,8 @@ public class ProceduralSpine : MonoBehaviour
             hsin[i] = Mathf.Cos(h_angle * Mathf.Deg2Rad);
             hcos[i] = Mathf.Sin(h_angle * Mathf.Deg2Rad);
 
-            v_angle += 360.0f / (float)segments;
-            h_angle += 180.0f / (float)segments;
+            v_angle += 360.0f / segments;
+            h_angle += 180.0f / segments;
         }
 
         Vector3[] vertices = new Vector3[verticalSegments * (verticalSegments + 1 + centralLoops)];
@@ -275,7 +275,7 @@ public class ProceduralSpine : MonoBehaviour
         {
             for (int i = 0; i < verticalSegments; i++)
             {
-                vertices[v] = new Vector3(vsin[i] * radius, (innerHeight) - ((float)vertLoop * LoopIn), vcos[i] * radius);
+                vertices[v] = new Vector3(vsin[i] * radius, innerHeight - vertLoop * LoopIn, vcos[i] * radius);
                 float u = 1.0f - (uvInc * i);
                 float vy = (vertices[v].y + height * 0.5f) / height;
                 uv[v] = new Vector2(u, vy);
@@ -340,12 +340,8 @@ public class ProceduralSpine : MonoBehaviour
     /// Returns the three bones closest to the vertex along x.
     List<GameObject> GetClosestBones(Vector3 vertPos)
     {
-        return bonesFront.Concat(bonesBack).Append(bone0).ToList().OrderBy(
-                (GameObject b) =>
-                {
-                    float dx = Mathf.Abs(vertPos.x - b.transform.position.x);
-                    return dx;
-                }
+        return bonesFront.Concat(bonesBack).Append(bone0).OrderBy(
+                b => Mathf.Abs(vertPos.x - b.transform.position.x)
             ).Take(3).ToList();
     }
 
