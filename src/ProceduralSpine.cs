@@ -228,8 +228,8 @@ public class ProceduralSpine : MonoBehaviour
             vsin[i] = Mathf.Sin(v_angle * Mathf.Deg2Rad);
             vcos[i] = Mathf.Cos(v_angle * Mathf.Deg2Rad);
 
-            hsin[i] = Mathf.Cos(h_angle * Mathf.Deg2Rad);
-            hcos[i] = Mathf.Sin(h_angle * Mathf.Deg2Rad);
+            hcos[i] = Mathf.Cos(h_angle * Mathf.Deg2Rad);
+            hsin[i] = Mathf.Sin(h_angle * Mathf.Deg2Rad);
 
             v_angle += 360.0f / segments;
             h_angle += 180.0f / segments;
@@ -256,7 +256,7 @@ public class ProceduralSpine : MonoBehaviour
         {
             for (int i = 0; i < verticalSegments; i++)
             {
-                vertices[v] = new Vector3(vsin[i] * hcos[j], hsin[j], vcos[i] * hcos[j]) * radius;
+                vertices[v] = new Vector3(vsin[i] * hsin[j], hcos[j], vcos[i] * hsin[j]) * radius;
                 // Adjust for center above/below zero.
                 vertices[v].y = innerHeight + vertices[v].y;
 
@@ -270,12 +270,12 @@ public class ProceduralSpine : MonoBehaviour
             }
         }
 
-        float LoopIn = (height - radius * 2.0f) / (centralLoops + 1);
+        float loopSpacing = (height - radius * 2.0f) / (centralLoops + 1);
         for (int vertLoop = 1; vertLoop <= centralLoops; vertLoop++)
         {
             for (int i = 0; i < verticalSegments; i++)
             {
-                vertices[v] = new Vector3(vsin[i] * radius, innerHeight - vertLoop * LoopIn, vcos[i] * radius);
+                vertices[v] = new Vector3(vsin[i] * radius, innerHeight - vertLoop * loopSpacing, vcos[i] * radius);
                 float u = 1.0f - (uvInc * i);
                 float vy = (vertices[v].y + height * 0.5f) / height;
                 uv[v] = new Vector2(u, vy);
@@ -287,7 +287,7 @@ public class ProceduralSpine : MonoBehaviour
         {
             for (int i = 0; i < verticalSegments; i++)
             {
-                vertices[v] = new Vector3(vsin[i] * hcos[j], hsin[j], vcos[i] * hcos[j]) * radius;
+                vertices[v] = new Vector3(vsin[i] * hsin[j], hcos[j], vcos[i] * hsin[j]) * radius;
                 vertices[v].y = -innerHeight + vertices[v].y;
 
                 float u = 1.0f - (uvInc * i);
