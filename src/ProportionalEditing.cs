@@ -34,7 +34,8 @@ public class ProportionalEditing : MonoBehaviour
             float f = falloff.Evaluate(normalized);
             bone.transform.position = bone.transform.position + (displacement * f);
             bone.GetComponent<ProportionalEditing>().oldPos = bone.transform.position;
-            print("Displacement" + displacement.ToString() + " e follow " + f.ToString());        }
+            print("Displacement" + displacement.ToString() + " e follow " + f.ToString());
+        }
     }
 
     void Start()
@@ -44,7 +45,7 @@ public class ProportionalEditing : MonoBehaviour
     }
 
     void Update()
-    {        
+    {
         if (Vector3.Magnitude(oldPos - transform.position) < 0.01f)
         {
             return;
